@@ -40,7 +40,7 @@ public sealed partial class CidListenerService : ObservableObject, IDisposable
     private static (bool enabled, string host) ReadConfig()
     {
         // TEL/TALK = enabled,host  예: 1,203.0.113.10
-        string[] p = CalrirenIni.Get("TEL", "TALK", "0,localhost").Split(',');
+        string[] p = MoaIni.Get("TEL", "TALK", "0,localhost").Split(',');
         bool   enabled = p.Length > 0 && p[0].Trim() == "1";
         string host    = p.Length > 1 ? p[1].Trim() : "localhost";
         if (string.IsNullOrWhiteSpace(host)) host = "localhost";
@@ -50,7 +50,7 @@ public sealed partial class CidListenerService : ObservableObject, IDisposable
     public void Start()
     {
         var (enabled, host) = ReadConfig();
-        CalrirenLog.Write($"[CID] 설정 TALK={(enabled ? 1 : 0)},{host}");
+        MoaLog.Write($"[CID] 설정 TALK={(enabled ? 1 : 0)},{host}");
         IsEnabled   = enabled;
         CidHost     = host;
 
@@ -93,7 +93,7 @@ public sealed partial class CidListenerService : ObservableObject, IDisposable
         try
         {
             if (_activeStream == null) return;
-            byte[] data = Calriren.EucKr.GetBytes("//END\r\n");
+            byte[] data = Moa.EucKr.GetBytes("//END\r\n");
             _activeStream.Write(data, 0, data.Length);
         }
         catch { }
@@ -112,13 +112,13 @@ public sealed partial class CidListenerService : ObservableObject, IDisposable
             try
             {
                 tc = new TcpClient();
-                CalrirenLog.Write($"[CID] 연결 시도 {CidHost}:{CidPort}");
+                MoaLog.Write($"[CID] 연결 시도 {CidHost}:{CidPort}");
                 await tc.ConnectAsync(CidHost, CidPort, ct);
                 // A successful connect resets the backoff, so the next drop waits 5s again.
                 wi = 0;
                 _activeStream = tc.GetStream();
 
-                CalrirenLog.Write($"[CID] 연결 성공");
+                MoaLog.Write($"[CID] 연결 성공");
                 Post(() => { CidState = LinkState.Connected; CidMessage = "연결됨"; });
 
                 await ReceiveLoopAsync(_activeStream, ct);
@@ -127,7 +127,7 @@ public sealed partial class CidListenerService : ObservableObject, IDisposable
             catch (Exception ex)
             {
                 int wait = waits[Math.Min(wi, waits.Length - 1)];
-                CalrirenLog.Write($"[CID] 연결 실패: {ex.Message} — {wait / 1000}초 후 재시도");
+                MoaLog.Write($"[CID] 연결 실패: {ex.Message} — {wait / 1000}초 후 재시도");
             }
             finally
             {
@@ -170,26 +170,26 @@ public sealed partial class CidListenerService : ObservableObject, IDisposable
             catch (OperationCanceledException) { break; }
             catch (Exception ex)
             {
-                CalrirenLog.Write($"[CID] 연결 끊김: {ex.Message}");
+                MoaLog.Write($"[CID] 연결 끊김: {ex.Message}");
                 break;
             }
 
             if (read == 0)
             {
-                CalrirenLog.Write($"[CID] 연결 끊김: 원격 종료");
+                MoaLog.Write($"[CID] 연결 끊김: 원격 종료");
                 break;
             }
 
             // Each chunk is decoded on its own, so a two-byte EUC-KR character split across reads
             // would be decoded wrongly.
-            pending += Calriren.EucKr.GetString(buf, 0, read);
+            pending += Moa.EucKr.GetString(buf, 0, read);
             int nl;
             while ((nl = pending.IndexOf('\n')) >= 0)
             {
                 // Both "\r\n" and bare "\n" endings are accepted.
                 string line = pending[..nl].TrimEnd('\r');
                 pending = pending[(nl + 1)..];
-                CalrirenLog.Write($"[CID] 수신: {line}");
+                MoaLog.Write($"[CID] 수신: {line}");
                 ProcessLine(line);
             }
         }
@@ -201,13 +201,13 @@ public sealed partial class CidListenerService : ObservableObject, IDisposable
         int start = line.IndexOf("//TEL/", StringComparison.Ordinal);
         if (start < 0)
         {
-            CalrirenLog.Write($"[CID] 무시: {line}");
+            MoaLog.Write($"[CID] 무시: {line}");
             return;
         }
 
         // TEL 앞에 다른 내용이 있으면 로그
         if (start > 0)
-            CalrirenLog.Write($"[CID] 무시: {line[..start]}");
+            MoaLog.Write($"[CID] 무시: {line[..start]}");
 
         while (start >= 0)
         {
@@ -222,7 +222,7 @@ public sealed partial class CidListenerService : ObservableObject, IDisposable
             // same line are still handled.
             if (parts.Length < 5)
             {
-                CalrirenLog.Write($"[CID] 파싱 실패: {pkt}");
+                MoaLog.Write($"[CID] 파싱 실패: {pkt}");
                 start = next;
                 continue;
             }
@@ -239,7 +239,7 @@ public sealed partial class CidListenerService : ObservableObject, IDisposable
             string chnl = header.Length > "//TEL/".Length
                 ? header["//TEL/".Length..].Trim() : "";
 
-            CalrirenLog.Write($"[CID] 파싱: 회선={chnl} 번호={phone} No1={no1} C1={c1} 이름={name}");
+            MoaLog.Write($"[CID] 파싱: 회선={chnl} 번호={phone} No1={no1} C1={c1} 이름={name}");
 
             // Raised on the receive thread, not the UI thread; subscribers must marshal UI work
             // themselves.

@@ -49,7 +49,7 @@ public sealed class ClaudeService
             ["messages"]   = msgs,
         };
 
-        var req = new HttpRequestMessage(HttpMethod.Post, "https://api.anthropic.com/v1/messages")
+        var req = new HttpRequestMessage(HttpMethod.Post, AppConfig.AnthropicEndpoint)
         {
             Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json"),
         };
@@ -62,7 +62,7 @@ public sealed class ClaudeService
         if (!res.IsSuccessStatusCode)
         {
             // Only the first 200 characters of the error body are logged.
-            CalrirenLog.Write($"[Claude] API 오류 {(int)res.StatusCode}: {text[..Math.Min(text.Length, 200)]}");
+            MoaLog.Write($"[Claude] API 오류 {(int)res.StatusCode}: {text[..Math.Min(text.Length, 200)]}");
             throw new HttpRequestException($"Claude API {(int)res.StatusCode}");
         }
 

@@ -80,12 +80,12 @@ public static class EntityResolver
         {
             // The keyword is bound as a parameter. Table and column names are interpolated, and
             // ResolveAsync only ever passes string literals for them.
-            var ct = await CalrirenDB.DtAsync($"SELECT COUNT(*) AS cnt FROM {table} WHERE {nameCol} LIKE @partial", ("@partial", "%" + kw + "%"));
+            var ct = await MoaDB.DtAsync($"SELECT COUNT(*) AS cnt FROM {table} WHERE {nameCol} LIKE @partial", ("@partial", "%" + kw + "%"));
             return ct.Rows.Count > 0 ? Convert.ToInt32(ct.Rows[0]["cnt"]) : 0;
         }
         catch (Exception ex)
         {
-            CalrirenLog.Write("[EntityResolver] " + table + " count 실패: " + ex.Message);
+            MoaLog.Write("[EntityResolver] " + table + " count 실패: " + ex.Message);
             // A failed count reads as 0. If both counts fail, the token is dropped even when the
             // fetch itself found rows.
             return 0;
@@ -104,22 +104,22 @@ public static class EntityResolver
         string cols = extraCol == null ? $"{idCol}, {nameCol}" : $"{idCol}, {nameCol}, {extraCol}";
         try
         {
-            var exactDt = await CalrirenDB.DtAsync($"SELECT {cols} FROM {table} WHERE {nameCol} = @kw LIMIT {ExactLimit}", ("@kw", kw));
+            var exactDt = await MoaDB.DtAsync($"SELECT {cols} FROM {table} WHERE {nameCol} = @kw LIMIT {ExactLimit}", ("@kw", kw));
             AppendScored(exactDt, idCol, nameCol, extraCol, kind, kw, candidates);
             // The prefix tier excludes the exact name so that an exact row never appears twice.
-            var prefixDt = await CalrirenDB.DtAsync($"SELECT {cols} FROM {table} WHERE {nameCol} LIKE @prefix AND {nameCol} <> @kw LIMIT {PrefixLimit}", ("@prefix", kw + "%"), ("@kw", kw));
+            var prefixDt = await MoaDB.DtAsync($"SELECT {cols} FROM {table} WHERE {nameCol} LIKE @prefix AND {nameCol} <> @kw LIMIT {PrefixLimit}", ("@prefix", kw + "%"), ("@kw", kw));
             AppendScored(prefixDt, idCol, nameCol, extraCol, kind, kw, candidates);
             if (exactDt.Rows.Count == 0) // Exact 있으면 Partial 쿼리 생략
             {
                 // The partial tier excludes prefix matches, so the three tiers never overlap. If a
                 // later tier throws, the hits appended by earlier tiers are still returned.
-                var partialDt = await CalrirenDB.DtAsync($"SELECT {cols} FROM {table} WHERE {nameCol} LIKE @partial AND {nameCol} NOT LIKE @prefix LIMIT {PartialLimit}", ("@partial", "%" + kw + "%"), ("@prefix", kw + "%"));
+                var partialDt = await MoaDB.DtAsync($"SELECT {cols} FROM {table} WHERE {nameCol} LIKE @partial AND {nameCol} NOT LIKE @prefix LIMIT {PartialLimit}", ("@partial", "%" + kw + "%"), ("@prefix", kw + "%"));
                 AppendScored(partialDt, idCol, nameCol, extraCol, kind, kw, candidates);
             }
         }
         catch (Exception ex)
         {
-            CalrirenLog.Write("[EntityResolver] " + table + " 검색 실패: " + ex.Message);
+            MoaLog.Write("[EntityResolver] " + table + " 검색 실패: " + ex.Message);
         }
         return candidates;
     }
@@ -128,10 +128,10 @@ public static class EntityResolver
     {
         foreach (DataRow r in dt.Rows)
         {
-            string name = Calriren.CalrirenNull(r[nameCol]);
-            string extra = extraCol == null ? "" : Calriren.CalrirenNull(r[extraCol]);
+            string name = Moa.MoaNull(r[nameCol]);
+            string extra = extraCol == null ? "" : Moa.MoaNull(r[extraCol]);
             var (score, tie) = Score(kw, name);
-            into.Add(new EntityHit(kind, Calriren.CalrirenNull(r[idCol]), name, extra, score, tie));
+            into.Add(new EntityHit(kind, Moa.MoaNull(r[idCol]), name, extra, score, tie));
         }
     }
 

@@ -1,4 +1,5 @@
 using System.Data;
+using System.IO;
 using FenteRia.Models;
 using Alvolio;
 
@@ -111,8 +112,8 @@ public sealed class EvalRunner
         {
             // The generated SQL runs before the answer SQL. An exception from either one marks
             // only this case as error.
-            var dtGen = await CalrirenDB.DtAsync(generatedSql);
-            var dtAns = await CalrirenDB.DtAsync(answerSql);
+            var dtGen = await MoaDB.DtAsync(generatedSql);
+            var dtAns = await MoaDB.DtAsync(answerSql);
             var outcome = ResultComparer.Compare(dtGen, dtAns, generatedSql, answerSql);
             return new EvalResult { Id = c.Id, Category = c.Category, Question = c.Question, Verdict = outcome.Verdict, Source = source, GeneratedSql = generatedSql, AnswerSql = answerSql, Detail = outcome.Detail };
         }

@@ -24,4 +24,25 @@ namespace FenteRia.Services
     /// other rows, it carries no count or amount.
     /// </summary>
     public sealed record StockRow(string Scode, string Pname, string Kug, decimal Stock);
+
+    /// <summary>재고 부족 한 줄 — 현재고(Stock)가 최소재고(MinStock)보다 Short 만큼 모자람.</summary>
+    public sealed record ShortageRow(string Scode, string Name, string Kug, decimal Stock, decimal MinStock, decimal Short);
+
+    /// <summary>한 품목의 판매 한 줄 (명세서 일자·거래처).</summary>
+    public sealed record ProductSaleRow(string Mday, string Name, decimal Qty, decimal Amt);
+
+    /// <summary>한 품목의 기간 합계 — 항목 수·수량·매출.</summary>
+    public sealed record ProductSummary(int Count, decimal Qty, decimal Total);
+
+    /// <summary>거래처별 미수 잔액.</summary>
+    public sealed record ReceivableRow(string Code, string Name, decimal Hms);
+
+    /// <summary>미수 추이 한 시점 — 기준일 잔액과 직전 대비 증감.</summary>
+    public sealed record ReceivableTrendRow(string Label, string Date, decimal Balance, decimal Delta);
+
+    /// <summary>입금 한 줄.</summary>
+    public sealed record ReceiptRow(string Mday, string Name, string Bigo, decimal Amt);
+
+    /// <summary>서비스 요청 한 줄.</summary>
+    public sealed record ServiceRow(string Mday, string Jek, string Svname, string Dam);
 }
