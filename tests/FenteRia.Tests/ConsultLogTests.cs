@@ -30,7 +30,7 @@ public class ConsultLogTests
     [Fact]
     public async Task CallerHistoryComesFromServiceAndPhoneLogs()
     {
-        Assert.Equal(("한빛농원", 1001L), await TalkDbService.GetCustomerAsync("01011112222"));
+        Assert.Equal(("한빛농장", 1001L), await TalkDbService.GetCustomerAsync("01011112222"));
         var ser = Assert.Single(await TalkDbService.GetSerHistoryAsync("010-1111-2222"));
         Assert.Equal("분수호스 누수  (정과장)", ser.Body);
         Assert.Equal("[일지]", ser.KindIcon);
@@ -49,7 +49,7 @@ public class ConsultLogTests
         Assert.Subset(names.ToHashSet(), new HashSet<string> { "qid", "sess", "pattern", "ok", "ver" });
 
         string qid = Guid.NewGuid().ToString("N")[..12];
-        await TalkDbService.SaveQueryLogAsync("20261201", "1000", "010-2222-3333", "", "한빛농원 미수",
+        await TalkDbService.SaveQueryLogAsync("20261201", "1000", "010-2222-3333", "", "한빛농장 미수",
             "미수", "plan:receivable", "", "미수 450,000원", qid, "s1", "{거래처} 미수", 1, "2026.10.10", "");
         var row = (await MoaDB.DtAsync("SELECT pattern, ok FROM fenteria_qlog WHERE qid=@q", ("@q", qid))).Rows[0];
         Assert.Equal("{거래처} 미수", row["pattern"]);

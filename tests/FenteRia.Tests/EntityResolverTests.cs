@@ -20,7 +20,7 @@ public class EntityResolverTests
     {
         var r = Assert.Single(await EntityResolver.ResolveAsync(Unknown("스프링")));
         Assert.Equal(["앞", "앞"], r.Hits.Select(h => h.Grade));
-        var customer = Assert.Single(await EntityResolver.ResolveAsync(Unknown("한빛농원")));
+        var customer = Assert.Single(await EntityResolver.ResolveAsync(Unknown("한빛농장")));
         Assert.Equal(("거래처", "1001"), (customer.Hits[0].Kind, customer.Hits[0].Code));
         var partial = Assert.Single(await EntityResolver.ResolveAsync(Unknown("파이프")));
         Assert.Equal("부분", partial.Hits[0].Grade);

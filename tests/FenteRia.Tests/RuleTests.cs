@@ -119,7 +119,7 @@ public class QueryPlannerTests
         Assert.Equal(("sales", 21, "by_customer", 5, "지난달"), (p.Entity, p.Mgu, p.GroupBy, p.Limit, p.PeriodLabel));
         var byMonth = QueryPlanner.Build([T("entity", "purchase"), T("group_by", "by_month")]);
         Assert.Equal((11, "올해"), (byMonth.Mgu, byMonth.PeriodLabel));
-        var customer = QueryPlanner.Build([], "거래처", "1001", "한빛농원");
+        var customer = QueryPlanner.Build([], "거래처", "1001", "한빛농장");
         Assert.Equal((1001L, 50, "전체", "sales"), (customer.TargetCode, customer.Limit, customer.PeriodLabel, customer.Entity));
         var recent = QueryPlanner.Build([T("entity", "sales"), T("period", "recent_days"), T("limit", "count", 3), T("rank", "min")]);
         Assert.Equal(("전체", 3, false), (recent.PeriodLabel, recent.Limit, recent.Desc));
