@@ -49,7 +49,7 @@ public class ConsultLogTests
         Assert.Subset(names.ToHashSet(), new HashSet<string> { "qid", "sess", "pattern", "ok", "ver" });
 
         string qid = Guid.NewGuid().ToString("N")[..12];
-        await TalkDbService.SaveQueryLogAsync("20261201", "1000", "010-2222-3333", "", "한빛농장 미수",
+        await TalkDbService.SaveQueryLogAsync("20261201", "1000", "010-2222-3333", "", "{거래처} 미수",
             "미수", "plan:receivable", "", "미수 450,000원", qid, "s1", "{거래처} 미수", 1, "2026.10.10", "");
         var row = (await MoaDB.DtAsync("SELECT pattern, ok FROM fenteria_qlog WHERE qid=@q", ("@q", qid))).Rows[0];
         Assert.Equal("{거래처} 미수", row["pattern"]);

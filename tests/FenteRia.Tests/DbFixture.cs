@@ -36,6 +36,7 @@ public sealed class DbFixture
         QuestionMatcher.Load(Path.Combine(data, "QuestionCatalog.json"));
         TalkTools.LoadFaqs(Path.Combine(data, "FaqAnswers.json"));
         TokenClassifier.Load(Path.Combine(data, "token_lexicon.json"));
+        BriefingService.LoadConfig(Path.Combine(data, "briefing.json"));
     }
 
     /// <summary>The test output's moas.ini: the test database, and [UPDATE] SERVER when given.</summary>
