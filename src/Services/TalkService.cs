@@ -190,7 +190,7 @@ public sealed class TalkService
         if (dt.Rows.Count == 0) return "조회 결과가 없습니다.";
         var sb = new StringBuilder(string.Join(" | ", dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName)));
         foreach (DataRow row in dt.Rows)
-            sb.Append('\n').Append(string.Join(" | ", row.ItemArray.Select(v => v is decimal or int or long ? $"{v:N0}" : Moa.MoaNull(v))));
+            sb.Append('\n').Append(string.Join(" | ", row.ItemArray.Select(Moa.MoaNull)));
         return sb.ToString();
     }
 }
