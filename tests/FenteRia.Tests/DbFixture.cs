@@ -12,10 +12,21 @@ public sealed class DbFixture
 {
     public const string Database = "fenteria_test";
     static readonly string Dir = AppContext.BaseDirectory;
+    /// <summary>The port of the update server stand-in that [UPDATE] SERVER names.</summary>
+    public static readonly int UpdatePort = FreePort();
+
+    public static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
 
     public DbFixture()
     {
-        WriteIni("");
+        WriteIni($"http://127.0.0.1:{UpdatePort}/");
         var cs = new MySqlConnectionStringBuilder
         {
             Server = "127.0.0.1", Port = 3306, UserID = "fenteria", Password = "fenteria", CharacterSet = "utf8mb4", AllowUserVariables = true,
@@ -39,7 +50,7 @@ public sealed class DbFixture
         BriefingService.LoadConfig(Path.Combine(data, "briefing.json"));
     }
 
-    /// <summary>The test output's moas.ini: the test database, and [UPDATE] SERVER when given.</summary>
+    /// <summary>The test output's moas.ini: the test database and the update server.</summary>
     public static void WriteIni(string updateServer) => File.WriteAllText(Path.Combine(Dir, "moas.ini"),
         $"[DB]\nHOST=127.0.0.1\nPORT=3306\nUSER=fenteria\nPASSWORD=fenteria\nDATABASE={Database}\n\n[UPDATE]\nSERVER={updateServer}\nCHANNEL=stable\n");
 }
