@@ -156,6 +156,9 @@ public sealed partial class CidListenerService : ObservableObject, IDisposable
     private async Task ReceiveLoopAsync(NetworkStream stream, CancellationToken ct)
     {
         byte[] buf     = new byte[4096];
+        // The decoder keeps the first byte of a two-byte EUC-KR character split across reads.
+        var    decoder = Moa.EucKr.GetDecoder();
+        char[] chars   = new char[buf.Length];
         // Holds the bytes of a partial line between reads; a line is handled only once its '\n'
         // arrives.
         string pending = "";
@@ -180,9 +183,7 @@ public sealed partial class CidListenerService : ObservableObject, IDisposable
                 break;
             }
 
-            // Each chunk is decoded on its own, so a two-byte EUC-KR character split across reads
-            // would be decoded wrongly.
-            pending += Moa.EucKr.GetString(buf, 0, read);
+            pending += new string(chars, 0, decoder.GetChars(buf, 0, read, chars, 0));
             int nl;
             while ((nl = pending.IndexOf('\n')) >= 0)
             {
