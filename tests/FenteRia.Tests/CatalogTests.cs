@@ -15,8 +15,8 @@ public class CatalogTests
     public async Task CatalogQuestionsAnswerFromTheSeed()
     {
         Assert.Contains("벌교창고: 500 장", await Ask("고추망 재고 있어요?"));
-        string status = await Ask("주문 상태 어떻게 돼요", "010-1111-2222");
-        Assert.Equal("주문 상태:\n- [5000000001] " + DateTime.Today.ToString("yyyy-MM-dd") + " 09:30:00 김철수 : 배송준비중", status.Split("\n- [5000000004]")[0]);
+        string? status = await Ask("주문 상태 어떻게 돼요", "010-1111-2222");
+        Assert.Equal("주문 상태:\n- [5000000001] " + DateTime.Today.ToString("yyyy-MM-dd") + " 09:30:00 김철수 : 배송준비중", status!.Split("\n- [5000000004]")[0]);
         Assert.StartsWith("평일 오후 2시 이전", await Ask("배송 며칠 걸려요?"));
         Assert.Null(await Ask("오늘 날씨 좋네요"));
     }

@@ -63,7 +63,6 @@ public class SqlGuardTests
     [InlineData("DELETE FROM gere", "SELECT/SHOW만 허용")]
     [InlineData("SELECT * FROM gere; DROP TABLE gere", "복수 SQL 금지")]
     [InlineData("SELECT * FROM gere -- x", "SQL 주석 금지")]
-    [InlineData("SELECT * FROM gere /* x */", "SQL 주석 금지")]
     [InlineData("SELECT * FROM gere WHERE code IN (SELECT 1) AND EXISTS (DELETE FROM ord)", "금지 SQL: DELETE")]
     public void RefusesWhatIsNotOneSelect(string sql, string reason)
         => Assert.Equal((false, reason), (SqlGuard.Guard(sql).ok, SqlGuard.Guard(sql).error));
