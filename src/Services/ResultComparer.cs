@@ -49,7 +49,7 @@ public static class ResultComparer
         string matchKind;
         // For example, LIMIT 10 giving 10 rows against 25 answer rows passes only if every
         // generated row also appears in the answer.
-        if (genLimit is { } N && sigGenerated.Count <= N && sigGenerated.Count < sigAnswer.Count)
+        if (genLimit is { } N && sigGenerated.Count <= N && N < sigAnswer.Count)
         {
             // This works on whole-row signature strings, which are sorted lists, so it meets the
             // precondition of IsSubMultiset.

@@ -40,6 +40,7 @@ public class ResultComparerTests
         Assert.Equal(("pass", "일치 (LIMIT 2 상한 정합)"), (ok.Verdict, ok.Detail));
         Assert.Equal("fail", ResultComparer.Compare(generated, answer, "SELECT n FROM t LIMIT 2", "SELECT n FROM t LIMIT 3").Verdict);
         Assert.Equal("fail", ResultComparer.Compare(Table(["n"], [4], [1]), answer, "SELECT n FROM t LIMIT 2", "SELECT n FROM t").Verdict);
+        Assert.Equal("fail", ResultComparer.Compare(Table(["n"]), answer, "SELECT n FROM t LIMIT 200", "SELECT n FROM t").Verdict);
     }
 
     [Fact]
