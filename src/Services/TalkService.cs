@@ -137,10 +137,9 @@ public sealed class TalkService
         {
             var (rows, _) = await QueryExecutor.RunForTargetAsync(p);
             string text = Lines(rows, Row);
-            // 명세서가 한 장이면 품목까지 보여준다.
-            if (rows.Count == 1)
-                text += "\n" + Lines(await QueryExecutor.RunItemsAsync(p.Mgu, rows[0].Mday, rows[0].No1),
-                    r => $"  · {r.Name} {r.Kug} x {r.Su:N0} = {Won(r.Amt)}");
+            // 명세서가 한 장이고 품목이 있으면 품목까지 보여준다.
+            if (rows.Count == 1 && await QueryExecutor.RunItemsAsync(p.Mgu, rows[0].Mday, rows[0].No1) is { Count: > 0 } items)
+                text += "\n" + Lines(items, r => $"  · {r.Name} {r.Kug} x {r.Su:N0} = {Won(r.Amt)}");
             return text;
         });
         return ("순위", async () => Lines((await QueryExecutor.RunAsync(p)).Rows, Row));
