@@ -142,7 +142,8 @@ public sealed class TalkService
                 text += "\n" + Lines(items, r => $"  · {r.Name} {r.Kug} x {r.Su:N0} = {Won(r.Amt)}");
             return text;
         });
-        return ("순위", async () => Lines((await QueryExecutor.RunAsync(p)).Rows, Row));
+        return ("순위", async () => Lines((await QueryExecutor.RunAsync(p)).Rows,
+            r => p.Measure == "qty" ? $"- {r.Mday} {r.Name} {r.Amount:N0}개" : Row(r)));
     }
 
     private async Task<(string answer, string handler, bool ok)> AskClaudeAsync(string input, string phone, string name, long gcode)
