@@ -103,7 +103,7 @@ public static class TalkTools
     }
 
     // SQL 헬퍼
-    private static string Esc(string s) => (s ?? "").Replace("'", "''");
+    private static string Esc(string s) => (s ?? "").Replace("\\", "\\\\").Replace("'", "''");
 
     private static string Norm(string s) =>
         Regex.Replace(s ?? "", @"[^0-9]", "");
@@ -562,10 +562,10 @@ public static class TalkTools
             string kug = MoaNull(r["kug"]);
             int cjg = MoaInt(r["stock"]);
             string cname = MoaNull(r["cname"]);
-            if (sname != curName)
+            if ($"{sname} {kug}" != curName)
             {
                 sb.AppendLine($"[{sname} {kug}]");
-                curName = sname;
+                curName = $"{sname} {kug}";
             }
             string stockText = cjg > 0 ? $"{cjg:N0} {MoaNull(r["unit"])}" : "재고없음";
             sb.AppendLine($"  {(string.IsNullOrEmpty(cname) ? "전체창고" : cname)}: {stockText}");

@@ -19,6 +19,7 @@ public class CatalogTests
         Assert.Equal("주문 상태:\n- [5000000001] " + DateTime.Today.ToString("yyyy-MM-dd") + " 09:30:00 김철수 : 배송준비중", status!.Split("\n- [5000000004]")[0]);
         Assert.StartsWith("평일 오후 2시 이전", await Ask("배송 며칠 걸려요?"));
         Assert.Null(await Ask("오늘 날씨 좋네요"));
+        Assert.Equal("해당 주문을 찾을 수 없습니다.", await TalkTools.GetOrderStatusAsync("", @"5000000001\"));
     }
 
     [Fact]

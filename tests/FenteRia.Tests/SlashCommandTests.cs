@@ -13,6 +13,7 @@ public class SlashCommandTests
         Assert.Contains("[고추망 50x80]", r.Text);
         Assert.Contains("벌교창고: 500 장", r.Text);
         Assert.Contains("영광창고: 200 장", r.Text);
+        Assert.EndsWith("[고추망 60x90]\n  벌교창고: 40 장", r.Text);
     }
 
     [Fact]
