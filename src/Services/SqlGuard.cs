@@ -7,7 +7,7 @@ public static class SqlGuard
     private static readonly string[] _dmlKeywords =
     {
         "INSERT","UPDATE","DELETE","DROP","ALTER","CREATE",
-        "TRUNCATE","GRANT","EXEC","EXECUTE",
+        "TRUNCATE","GRANT","EXEC","EXECUTE","OUTFILE","DUMPFILE","LOAD_FILE",
     };
 
     public static (bool ok, string sql, string error) Guard(string sql)
@@ -28,7 +28,7 @@ public static class SqlGuard
         if (Regex.IsMatch(up, @"\bREPLACE\s+INTO\b"))
             return (false, "", "금지 SQL: REPLACE INTO");
 
-        if (!up.Contains("LIMIT")) s += " LIMIT 100";
+        if (up.StartsWith("SELECT") && !up.Contains("LIMIT")) s += " LIMIT 100";
 
         return (true, s, "");
     }

@@ -65,6 +65,7 @@ public class SqlGuardTests
     [InlineData("SELECT * FROM gere; DROP TABLE gere", "복수 SQL 금지")]
     [InlineData("SELECT * FROM gere -- x", "SQL 주석 금지")]
     [InlineData("SELECT * FROM gere WHERE code IN (SELECT 1) AND EXISTS (DELETE FROM ord)", "금지 SQL: DELETE")]
+    [InlineData("SELECT name FROM gere INTO OUTFILE '/tmp/gere.txt'", "금지 SQL: OUTFILE")]
     public void RefusesWhatIsNotOneSelect(string sql, string reason)
         => Assert.Equal((false, reason), (SqlGuard.Guard(sql).ok, SqlGuard.Guard(sql).error));
 
@@ -73,6 +74,7 @@ public class SqlGuardTests
     {
         Assert.Equal((true, "SELECT name FROM gere LIMIT 100", ""), SqlGuard.Guard(" SELECT name FROM gere; "));
         Assert.Equal("select name from gere limit 5", SqlGuard.Guard("select name from gere limit 5").sql);
+        Assert.Equal("SHOW TABLES", SqlGuard.Guard("SHOW TABLES").sql);
     }
 }
 
