@@ -152,7 +152,9 @@ public static class QueryPlanner
     /// <summary>기간 조합 규칙: 값 없는 "최근"(recent_days) + 숫자 limit(전체 제외) → 누적(cumulative) 기간 토큰으로 바꾼다.</summary>
     static ClassifiedToken? EffectivePeriodToken(IReadOnlyList<ClassifiedToken> tokens)
     {
-        var periodTok = tokens.FirstOrDefault(t => t.Category == "period");
+        // A period with a number ("30일", "3개월") wins over a bare "최근" said before it.
+        var periodTok = tokens.FirstOrDefault(t => t.Category == "period" && t.Value != null)
+                        ?? tokens.FirstOrDefault(t => t.Category == "period");
         if (periodTok == null) return null;
         // A bare "recent" with a numeric limit (such as "recent 5") means the last N entries over
         // all time, not the last 7 days, so the period becomes cumulative. "All" does not count as
@@ -241,6 +243,13 @@ public static class QueryPlanner
                 // defaults to 7. n of 0 or less gives a start after or equal to today.
                 var n = (int)(value ?? 7);
                 return (Fmt(today.AddDays(-(n - 1))), Fmt(today), $"최근{n}일");
+            }
+            case "n_months":
+            {
+                // Calendar months ending with this one, as in the receivable trend: n=3 runs from
+                // the first of two months ago through today. A null value defaults to 6.
+                var n = (int)(value ?? 6);
+                return (Fmt(new DateTime(today.Year, today.Month, 1).AddMonths(-(n - 1))), Fmt(today), $"최근{n}개월");
             }
             default:
                 // 미매핑 canonical 방어 기본: 전체 기간

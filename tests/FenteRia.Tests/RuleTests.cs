@@ -97,7 +97,7 @@ public class QueryPlannerTests
             QueryPlanner.ResolvePeriod("last_month", null));
         Assert.Equal((Day(-29), Day(0), "최근30일"), QueryPlanner.ResolvePeriod("n_days", 30));
         Assert.Equal((Day(-6), Day(0), "최근7일"), QueryPlanner.ResolvePeriod("recent_days", null));
-        Assert.Equal(("0000-00-00", "9999-99-99", "전체"), QueryPlanner.ResolvePeriod("n_months", 3));
+        Assert.Equal((first.AddMonths(-2).ToString("yyyy-MM-dd"), Day(0), "최근3개월"), QueryPlanner.ResolvePeriod("n_months", 3));
     }
 
     [Fact]
@@ -125,6 +125,7 @@ public class QueryPlannerTests
         Assert.Equal((1001L, 50, "전체", "sales"), (customer.TargetCode, customer.Limit, customer.PeriodLabel, customer.Entity));
         var recent = QueryPlanner.Build([T("entity", "sales"), T("period", "recent_days"), T("limit", "count", 3), T("rank", "min")]);
         Assert.Equal(("전체", 3, false), (recent.PeriodLabel, recent.Limit, recent.Desc));
+        Assert.Equal("최근30일", QueryPlanner.Build([T("period", "recent_days"), T("period", "n_days", 30), T("entity", "sales")]).PeriodLabel);
         var compare = QueryPlanner.Build([T("entity", "sales"), T("aggregate", "compare")]);
         Assert.Equal(("이번달", "지난달"), (compare.PeriodLabel, compare.PrevLabel));
         Assert.False(QueryPlanner.Build([T("period", "today")]).Supported);
