@@ -42,11 +42,11 @@ public static class TokenClassifier
 
             // Cleared before refill so a reload does not keep synonyms from an earlier lexicon.
             _index.Clear();
-            foreach (var cat in lex.Categories)
+            foreach (var cat in lex.Categories ?? [])
             {
-                foreach (var term in cat.Terms)
+                foreach (var term in cat.Terms ?? [])
                 {
-                    foreach (var syn in term.Synonyms)
+                    foreach (var syn in term.Synonyms ?? [])
                     {
                         // 동의어 중복 시 뒤에 나온 것이 덮어쓰지 않게, 먼저 넣은 쪽 유지
                         if (_index.ContainsKey(syn)) continue;

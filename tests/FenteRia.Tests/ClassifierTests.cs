@@ -34,6 +34,12 @@ public class ClassifierTests
         var t = TokenClassifier.Classify("재고부족 30만원 상위 5개 3개월");
         Assert.Equal([("filter", "soldout", null), ("unit", "won", 300000L), ("rank", "top_tier", null), ("limit", "count", 5L), ("period", "n_months", 3L)],
             t.Select(x => (x.Category, x.Canonical, x.Value)));
+
+        string lexicon = Path.Combine(Path.GetTempPath(), "lexicon_with_null_lists.json");
+        File.WriteAllText(lexicon, """{"categories":[{"key":"entity","label":"주제","terms":[{"canonical":"sales","synonyms":["매출"]},{"canonical":"none","synonyms":null}]},{"key":"rank","label":"정렬","terms":null}]}""");
+        TokenClassifier.Load(lexicon);
+        try { Assert.Equal([("상위", "unknown"), ("매출", "entity")], TokenClassifier.Classify("상위 매출").Select(x => (x.Text, x.Category))); }
+        finally { TokenClassifier.Load(Path.Combine(AppContext.BaseDirectory, "Data", "token_lexicon.json")); }
     }
 
     [Fact]
