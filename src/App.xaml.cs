@@ -47,9 +47,9 @@ public partial class App : Application
             // progress file.
             if (AttachConsole(ATTACH_PARENT_PROCESS))
                 Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
-            // OnStartup must return without awaiting, so the run is discarded and ends the process
-            // itself through Shutdown. No MainWindow is created on this path.
-            _ = RunEvalAndExitAsync(aiFallback);
+            // OnStartup must return without awaiting, so the run is handed to ExitOnFailure and ends
+            // the process itself through Shutdown. No MainWindow is created on this path.
+            ExitOnFailure(RunEvalAndExitAsync(aiFallback));
             return;
         }
 
@@ -59,7 +59,7 @@ public partial class App : Application
         {
             if (AttachConsole(ATTACH_PARENT_PROCESS))
                 Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
-            _ = RunQlogAuditAndExitAsync();
+            ExitOnFailure(RunQlogAuditAndExitAsync());
             return;
         }
 
@@ -68,12 +68,25 @@ public partial class App : Application
         {
             if (AttachConsole(ATTACH_PARENT_PROCESS))
                 Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
-            _ = RunResolverPerfAndExitAsync();
+            ExitOnFailure(RunResolverPerfAndExitAsync());
             return;
         }
 
         var win = new MainWindow();
         win.Show();
+    }
+
+    // A headless run that throws would otherwise leave the windowless process running: the error
+    // is shown and logged, and the process exits with 1.
+    private async void ExitOnFailure(Task run)
+    {
+        try { await run; }
+        catch (Exception ex)
+        {
+            Console.WriteLine("[Headless] 실패: " + ex.Message);
+            MoaLog.Write("[Headless] 실패: " + ex);
+            Shutdown(1);
+        }
     }
 
     // --resolver-perf: 워밍업 1회 후 4개 키워드를 각각 1회 검색
