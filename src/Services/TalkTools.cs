@@ -103,7 +103,7 @@ public static class TalkTools
     }
 
     // SQL 헬퍼
-    private static string Esc(string s) => (s ?? "").Replace("\\", "\\\\").Replace("'", "''");
+    private static string Esc(string s) => Moa.MoaCnvtMemo(s);
 
     private static string Norm(string s) =>
         Regex.Replace(s ?? "", @"[^0-9]", "");
