@@ -44,16 +44,16 @@ public static class QueryPlanner
             if (_unsupported.Contains(t.Category))
                 return Unsupported("아직 단순 전표 랭킹만 지원 (집계·조건 조회는 다음 단계)");
 
-        long? targetCode2 = null;
+        long? customerCode = null;
         // Customer codes have to parse as long. Product codes are kept as strings (SCODE), so the
         // two are tracked separately.
-        if (targetKind == "거래처" && long.TryParse(targetCode, out var cc)) targetCode2 = cc;
+        if (targetKind == "거래처" && long.TryParse(targetCode, out var cc)) customerCode = cc;
         // 상품은 code = SCODE 문자열
         bool isProduct = targetKind == "상품" && !string.IsNullOrEmpty(targetCode);
 
         var entity = tokens.FirstOrDefault(t => t.Category == "entity");
         // 주제 없어도 거래처/상품 대상 있으면 매출(21) 기본
-        if (entity == null && !(targetCode2.HasValue || isProduct)) return Unsupported("대상(매출/매입) 필요");
+        if (entity == null && !(customerCode.HasValue || isProduct)) return Unsupported("대상(매출/매입) 필요");
         int mgu; string entityName, fromYmd, toYmd, periodLabel;
         // With no entity token the subject defaults to "sales" (mgu 21), which is reached only
         // when a customer or product target is given, since the check above already rejected the
@@ -107,11 +107,11 @@ public static class QueryPlanner
         var measure = tokens.FirstOrDefault(t => t.Category == "metric")?.Canonical == "qty" ? "qty" : "gs";
 
         var periodTok = EffectivePeriodToken(tokens);
-        if (periodTok != null) { var r = ResolvePeriod(periodTok.Canonical, periodTok.Value); fromYmd = r.Item1; toYmd = r.Item2; periodLabel = r.Item3; }
+        if (periodTok != null) { (fromYmd, toYmd, periodLabel) = ResolvePeriod(periodTok.Canonical, periodTok.Value); }
         else if (groupBy == "by_month")
-        { var def = ResolvePeriod("this_year", null); fromYmd = def.Item1; toYmd = def.Item2; periodLabel = def.Item3; }
-        else if (!targetCode2.HasValue && !isProduct || !string.IsNullOrEmpty(groupBy))
-        { var def = ResolvePeriod("this_month", null); fromYmd = def.Item1; toYmd = def.Item2; periodLabel = def.Item3; }
+        { (fromYmd, toYmd, periodLabel) = ResolvePeriod("this_year", null); }
+        else if (!customerCode.HasValue && !isProduct || !string.IsNullOrEmpty(groupBy))
+        { (fromYmd, toYmd, periodLabel) = ResolvePeriod("this_month", null); }
         // 거래처/상품 지정 + 무기간 = 전체기간 장부. groupBy는 기간 폴백 유지.
         else { fromYmd = "0000-00-00"; toYmd = "9999-99-99"; periodLabel = "전체"; }
 
@@ -124,7 +124,7 @@ public static class QueryPlanner
             // such as recent_days, leave the previous range empty while IsCompare stays true.
             var anchor = periodTok?.Canonical ?? "this_month";
             var pt = anchor switch { "this_month" => "last_month", "this_year" => "last_year", "this_week" => "last_week", "today" => "yesterday", _ => null };
-            if (pt != null) { var pr = ResolvePeriod(pt, null); prevFromYmd = pr.Item1; prevToYmd = pr.Item2; prevLabel = pr.Item3; }
+            if (pt != null) { (prevFromYmd, prevToYmd, prevLabel) = ResolvePeriod(pt, null); }
         }
 
         // 집계: 합계/건수/평균/최대/최소
@@ -140,13 +140,13 @@ public static class QueryPlanner
         var limTok = tokens.FirstOrDefault(t => t.Category == "limit");
         // A named customer or product gets 50 rows, because it lists that party's own slips.
         // Otherwise the default is a top-10 ranking.
-        int limit = targetCode2 != null || isProduct ? 50 : 10;
+        int limit = customerCode != null || isProduct ? 50 : 10;
         if (limTok != null)
         {
             if (limTok.Canonical == "all") limit = 200;
             else if (limTok.Value is long n2) limit = (int)n2;
         }
-        return new QueryPlan { Entity = entityName, Mgu = mgu, FromYmd = fromYmd, ToYmd = toYmd, Measure = measure, Desc = desc, HasRankToken = hasRankToken, Limit = limit, Supported = true, IsSummary = isSummary, IsCompare = isCompare, GroupBy = groupBy, PeriodLabel = periodLabel, PrevFromYmd = prevFromYmd, PrevToYmd = prevToYmd, PrevLabel = prevLabel, TargetCode = targetCode2, TargetName = targetName, IsProductTarget = isProduct, TargetScode = isProduct ? targetCode : "" };
+        return new QueryPlan { Entity = entityName, Mgu = mgu, FromYmd = fromYmd, ToYmd = toYmd, Measure = measure, Desc = desc, HasRankToken = hasRankToken, Limit = limit, Supported = true, IsSummary = isSummary, IsCompare = isCompare, GroupBy = groupBy, PeriodLabel = periodLabel, PrevFromYmd = prevFromYmd, PrevToYmd = prevToYmd, PrevLabel = prevLabel, TargetCode = customerCode, TargetName = targetName, IsProductTarget = isProduct, TargetScode = isProduct ? targetCode : "" };
     }
 
     /// <summary>기간 조합 규칙: 값 없는 "최근"(recent_days) + 숫자 limit(전체 제외) → 누적(cumulative) 기간 토큰으로 바꾼다.</summary>
@@ -178,10 +178,10 @@ public static class QueryPlanner
         decimal? v = null;
         // The number nearest before the operator is the threshold. In "stock 100 or more, top 5"
         // the 100 comes before the operator and the 5 after it, so 100 is chosen.
-        for (int i = opIdx - 1; i >= 0; i--) if (tokens[i].Value is long n) { v = (decimal)n; break; }
+        for (int i = opIdx - 1; i >= 0; i--) if (tokens[i].Value is long n) { v = n; break; }
         // Fallback: if no number precedes the operator, the first numeric value anywhere is used,
         // which may be a limit value.
-        if (v == null) foreach (var t in tokens) if (t.Value is long n2) { v = (decimal)n2; break; }
+        if (v == null) foreach (var t in tokens) if (t.Value is long n2) { v = n2; break; }
         if (v == null) return ("", null);
         return (op, v);
     }
@@ -271,10 +271,10 @@ public static class QueryPlanner
         if (tcode == null) return Unsupported("어느 거래처의 미수 추이인지 거래처명을 말씀해 주세요");
 
         var nTok = tokens.FirstOrDefault(t => t.Category == "period" && t.Canonical == "n_months");
-        var curMonthTok = tokens.FirstOrDefault(t => t.Category == "period" && t.Canonical == "this_year");
+        var thisYearTok = tokens.FirstOrDefault(t => t.Category == "period" && t.Canonical == "this_year");
         int n = 6;
         if (nTok != null && nTok.Value is long nv && nv > 0) n = (int)nv;
-        else if (curMonthTok != null) n = DateTime.Now.Month; // 올해 = 1월~이번달
+        else if (thisYearTok != null) n = DateTime.Now.Month; // 올해 = 1월~이번달
         // Clamped to 1–24 months. The upper bound also caps a large explicit n_months.
         if (n < 1) n = 1; if (n > 24) n = 24;
         return new QueryPlan { IsReceivableTrend = true, Supported = true, Mgu = mgu, TargetCode = tcode,
