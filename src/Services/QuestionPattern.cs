@@ -29,11 +29,11 @@ public static class QuestionPattern
 
         var parts = new List<string>();
         var unresolved = new List<string>();
-        bool lastWasNumeric = false;
+        bool lastWasUnresolved = false;
 
         foreach (var t in tokens)
         {
-            bool isHonorific = false;
+            bool absorbIntoPrevious = false;
             string repl;
 
             if (t.Category == "unknown")
@@ -52,7 +52,7 @@ public static class QuestionPattern
                     repl = "{사람}";
                     // An honorific straight after an unknown token left as-is replaces that token
                     // instead of being added, so "김 사장님" becomes "{사람}".
-                    isHonorific = lastWasNumeric; // 바로 앞 토큰에 흡수
+                    absorbIntoPrevious = lastWasUnresolved; // 바로 앞 토큰에 흡수
                 }
                 else { repl = word; unresolved.Add(word); }
             }
@@ -64,12 +64,12 @@ public static class QuestionPattern
 
             // When the honorific merges, the previous raw word stays in the unresolved list while
             // the pattern shows only "{사람}".
-            if (isHonorific && parts.Count > 0) parts[parts.Count - 1] = "{사람}";
+            if (absorbIntoPrevious && parts.Count > 0) parts[parts.Count - 1] = "{사람}";
             else parts.Add(repl);
 
             // True only when an unknown token was kept verbatim; placeholders and known categories
             // never let a following honorific merge.
-            lastWasNumeric = t.Category == "unknown" && repl == t.Text.Trim();
+            lastWasUnresolved = t.Category == "unknown" && repl == t.Text.Trim();
         }
 
         return new QuestionPatternResult(string.Join(" ", parts).Trim(), string.Join(",", unresolved));
