@@ -48,14 +48,14 @@ public sealed class EvalRunner
         // ── 파라미터 해석 ──
         string tel = c.Params.GetValueOrDefault("tel", "");
         // A missing or non-numeric "code" parameter gives 0.
-        long xkey = long.TryParse(c.Params.GetValueOrDefault("code", "0"), out var tc) ? tc : 0;
+        long gcode = long.TryParse(c.Params.GetValueOrDefault("code", "0"), out var tc) ? tc : 0;
 
         // ── 1) 정답 SQL: 템플릿 치환 ──
         string answerSql = ResolveTemplate(c.AnswerSqlTemplate, c.Params);
 
         // ── 2) 생성 SQL: 로컬 1차 → (AiFallback=true일 때만) AI 2차 ──
         string generatedSql = null, source = "none", note = "";
-        var match = QuestionMatcher.Match(c.Question, tel, xkey);
+        var match = QuestionMatcher.Match(c.Question, tel, gcode);
         // An FAQ match is not counted as local. Source stays "none", so the case goes on to the AI
         // branch or to local-unsupported.
         if (match != null && !match.IsFaq)
@@ -63,7 +63,7 @@ public sealed class EvalRunner
             source = "local";
             // 매칭 결과에 비어 있는 XKey/ProductName/Scode는 골드셋 Params로 채움(평가 전용 경로)
             match = ApplyGoldsetParams(match, c.Params);
-            generatedSql = TalkTools.BuildToolSql(match, tel, xkey);
+            generatedSql = TalkTools.BuildToolSql(match, tel, gcode);
             // Here source is already "local", so the AI branch below is skipped and the case ends
             // as skip with this note.
             if (generatedSql == null)
@@ -84,7 +84,7 @@ public sealed class EvalRunner
                 source = "ai";
                 try
                 {
-                    string aiPrompt = AiPrompt.BuildSystemPrompt(tel, "", xkey);
+                    string aiPrompt = AiPrompt.BuildSystemPrompt(tel, "", gcode);
                     string reply = await _claude.AskAsync(aiPrompt, [], c.Question);
                     string sql = ClaudeService.ExtractSql(reply);
                     if (sql == null)
