@@ -145,10 +145,9 @@ public static class QueryExecutor
         }
 
         // 시점 순(ASC)으로 정렬
-        var items = sums.OrderBy(kv => kv.Key, StringComparer.Ordinal)
-                        .Select(kv => new GroupRow(kv.Key, kv.Key, kv.Value.Cnt, kv.Value.Sum))
-                        .ToList();
-        return items;
+        return sums.OrderBy(kv => kv.Key, StringComparer.Ordinal)
+                   .Select(kv => new GroupRow(kv.Key, kv.Key, kv.Value.Cnt, kv.Value.Sum))
+                   .ToList();
     }
 
     // 품목별 합계 — tsan(명세서 항목).scode 기준 SUM. 품목명은 sang.sname을 LEFT JOIN으로 보충.
@@ -278,7 +277,7 @@ public static class QueryExecutor
                 sums[scode] = (name, kug, stock, min);
         }
 
-        var items = sums
+        return sums
             .Where(kv => kv.Value.MinStock > 0 && kv.Value.Stock < kv.Value.MinStock)
             .Select(kv =>
             {
@@ -288,7 +287,6 @@ public static class QueryExecutor
             .OrderByDescending(r => r.Short)
             .Take(p.Limit)
             .ToList();
-        return items;
     }
 
     // 한 품목 판매이력 — tsan(항목)에서 scode로 명세서 찾고 mtig 거래처 매핑. TargetScode(품목코드) 필수
@@ -439,12 +437,12 @@ public static class QueryExecutor
         string extra = p.TargetCode.HasValue ? $" AND code={p.TargetCode}" : "";
         // With a target customer, that customer is returned even when its balance is zero. Without
         // one, only customers whose latest statement has a nonzero hms are listed.
-        string havingExtra = p.TargetCode.HasValue ? $" WHERE G.code={p.TargetCode}" : " WHERE M.hms <> 0";
+        string outerWhere = p.TargetCode.HasValue ? $" WHERE G.code={p.TargetCode}" : " WHERE M.hms <> 0";
         var sql =
             "SELECT G.code, G.name, M.hms " +
             "FROM ((SELECT code, MAX(mkey) AS mkey FROM mtig " +
             $"WHERE mgu={p.Mgu} AND mday <= '{today}'{extra} GROUP BY code) X " +
-            "INNER JOIN mtig M ON X.mkey = M.mkey) INNER JOIN gere G ON X.code = G.code" + havingExtra;
+            "INNER JOIN mtig M ON X.mkey = M.mkey) INNER JOIN gere G ON X.code = G.code" + outerWhere;
         var t = await MoaDB.DtAsync(sql);
         var rows = new List<ReceivableRow>(t.Rows.Count);
         foreach (System.Data.DataRow r in t.Rows)
