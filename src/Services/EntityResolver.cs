@@ -6,7 +6,7 @@ using Alvolio;
 namespace FenteRia.Services;
 
 /// <summary>
-/// Q-2 모호성 해소: 건수형 토큰이 실제로 어떤 엔터티(SNAME 계열 필드에 매핑되는 것)인지 판정.
+/// 모호성 해소: 건수형 토큰이 실제로 어떤 엔터티(SNAME 계열 필드에 매핑되는 것)인지 판정.
 ///
 /// 목적:
 ///   ClaudeService/VectorService의 쌈장 환각 차단을 "DB 생성 시점 allowlist"가 아니라
@@ -38,7 +38,7 @@ public static class EntityResolver
     private const int MaxHits = 20;
 
     /// <summary>
-    /// Q-2 건수형 토큰 엔터티 판정.
+    /// 건수형 토큰 엔터티 판정.
     /// 방어: 개별 DB 조회 예외는 해당 테이블만 건너뜀(crash-safe — gere 조회 실패가
     ///       sang 조회까지 막지 않도록 독립 try/catch).
     /// 부하: 테이블당 COUNT(*) 1회 + 단계별 본 조회(최대 3회). 두 COUNT 합이 0이면 결과에 넣지 않는다.
@@ -159,7 +159,7 @@ public static class EntityResolver
     private static readonly HashSet<string> _stopwords = new()
     {
         "자료", "것", "거", "좀", "그", "이거", "저거", "그거", "저", "이", "뭐", "어디", "언제", "어떻게", "정도", "들", "도", "는", "을", "를", "가", "에", "의", "와", "과", "한테", "에서", "이다", "이야", "이에요",
-        // FAQ/업무어휘이면서 SNAME(상품/거래처명)에 실제 등장 빈출 — 오탐 우려로 별도 제외(Q-2)
+        // FAQ/업무어휘이면서 SNAME(상품/거래처명)에 실제 등장 빈출 — 오탐 우려로 별도 제외
         "번호", "창고", "가격", "재고", "색상", "상품", "주문", "운송장", "묶음", "박스", "개수", "수량", "금액", "영수증", "견적", "명세서", "세금", "계산서", "담당", "사람", "동네", "제품",
     };
 
