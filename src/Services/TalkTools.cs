@@ -70,24 +70,24 @@ public static class TalkTools
             return GetFaq(result.FaqKey);
 
         // classifier 보강값 우선, 없으면 호출자 인자(결정성 보정)
-        string scode2 = string.IsNullOrEmpty(result.Scode) ? scode : result.Scode;
-        string xkey2 = string.IsNullOrEmpty(result.XKey) ? xkey : result.XKey;
+        string effectiveScode = string.IsNullOrEmpty(result.Scode) ? scode : result.Scode;
+        string effectiveXkey = string.IsNullOrEmpty(result.XKey) ? xkey : result.XKey;
 
         return result.Tool switch
         {
             "get_recent_orders" => await GetRecentOrdersAsync(phone),
-            "get_order_status" => await GetOrderStatusAsync(phone, xkey2),
-            "get_tracking" => await GetTrackingAsync(phone, xkey2),
-            "get_order_items" => await GetOrderItemsAsync(phone, xkey2),
-            "get_box_count" => await GetBoxCountAsync(phone, xkey2),
-            "get_delivery_fee" => await GetDeliveryFeeAsync(phone, xkey2),
+            "get_order_status" => await GetOrderStatusAsync(phone, effectiveXkey),
+            "get_tracking" => await GetTrackingAsync(phone, effectiveXkey),
+            "get_order_items" => await GetOrderItemsAsync(phone, effectiveXkey),
+            "get_box_count" => await GetBoxCountAsync(phone, effectiveXkey),
+            "get_delivery_fee" => await GetDeliveryFeeAsync(phone, effectiveXkey),
             "get_payment_status" => await GetPaymentStatusAsync(phone),
             "get_order_history" => await GetOrderHistoryAsync(phone, result.FromDate, result.ToDate),
             "get_stock" => await GetStockAsync(result.ProductName),
             "get_product_info" => await GetProductInfoAsync(result.ProductName),
-            "get_set_items" => await GetSetItemsAsync(result.ProductName, scode2),
+            "get_set_items" => await GetSetItemsAsync(result.ProductName, effectiveScode),
             "get_price" => await GetPriceAsync(result.ProductName),
-            "get_product_detail" => await GetProductDetailAsync(result.ProductName, scode2),
+            "get_product_detail" => await GetProductDetailAsync(result.ProductName, effectiveScode),
             "get_today_order_count" => await GetTodayOrderCountAsync(),
             "get_unshipped_count" => await GetUnshippedCountAsync(),
             "get_unprinted_tracking" => await GetUnprintedTrackingAsync(),
@@ -494,10 +494,10 @@ public static class TalkTools
         StringBuilder sb = new("입금 현황:\n");
         foreach (DataRow r in dt.Rows)
         {
-            string ippStatus = MoaInt(r["oigub"]) == 1 ? "입금완료" : "미입금";
+            string depositStatus = MoaInt(r["oigub"]) == 1 ? "입금완료" : "미입금";
             int oig = DecInt(r["oig"]);
             int osg = DecInt(r["osg"]);
-            sb.AppendLine($"- [{MoaNull(r["xkey"])}] {MoaNull(r["jdate"])} {ippStatus} (주문 {osg:N0}원 / 입금 {oig:N0}원)");
+            sb.AppendLine($"- [{MoaNull(r["xkey"])}] {MoaNull(r["jdate"])} {depositStatus} (주문 {osg:N0}원 / 입금 {oig:N0}원)");
         }
         return sb.ToString().TrimEnd();
     }
@@ -785,8 +785,7 @@ public static class TalkTools
     /// <summary>미처리 서비스 건수(ser.gu=1).</summary>
     internal static async Task<int> GetUnresolvedServiceCountAsync()
     {
-        string sql = "SELECT COUNT(*) AS cnt FROM ser WHERE gu = 1";
-        DataTable dt = await MoaDB.DtAsync(sql);
+        DataTable dt = await MoaDB.DtAsync("SELECT COUNT(*) AS cnt FROM ser WHERE gu = 1");
         return dt.Rows.Count == 0 || dt.Rows[0]["cnt"] is DBNull ? 0 : DecInt(dt.Rows[0]["cnt"]);
     }
 
