@@ -18,9 +18,9 @@ public static class TalkTools
     // FAQ 질답 메모리 캐시
     private static readonly Dictionary<string, string> _faqs = new();
 
-    // faqs.json 로드
+    // FaqAnswers.json 로드
     /// <summary>
-    /// faqs.json 파일을 로드합니다.
+    /// FaqAnswers.json 파일을 로드합니다.
     /// </summary>
     /// <param name="path">파일 경로입니다.</param>
     public static void LoadFaqs(string path)

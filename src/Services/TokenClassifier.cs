@@ -11,7 +11,7 @@ namespace FenteRia.Services;
 
 /// <summary>
 /// 자유질의 토큰 분류기 (사전 외재화 버전).
-/// 판매어휘 사전은 lexicon.json에서 읽는다.
+/// 판매어휘 사전은 token_lexicon.json에서 읽는다.
 /// </summary>
 public static class TokenClassifier
 {
